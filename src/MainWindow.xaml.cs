@@ -168,7 +168,7 @@ namespace SPICE3PowerCalibrator
         {
             // Configure open file dialog box
             var dlg = new OpenFileDialog();
-            dlg.Title = "Save Power Calibration File";
+            dlg.Title = "Open Power Calibration File";
             dlg.Filter = "Power Calibration Files|*.pcl|All Files|*.*";
             dlg.DefaultExt = ".pcl";
             if (path != null)
@@ -760,7 +760,7 @@ namespace SPICE3PowerCalibrator
             file.WriteLine("# The calibration values for the card are stored as int[1025] from 0 to 65535");
             file.WriteLine("# The following parameters are stored for opening the file in the SPICE3PowerCalibrator");
             file.WriteLine("Version = " + _FileVersion.ToString());
-            file.WriteLine("LaserPower = " + _MaxPower.ToString());
+            file.WriteLine("LaserPower = " + _MaxPower.ToString(CultureInfo.InvariantCulture));
             file.WriteLine("SmoothingFactor = " + Settings.Default.SmoothingFactor.ToString());
             file.WriteLine("MeasurementPoints = " + Settings.Default.Target);
             file.WriteLine("MeasuredPower = " + Settings.Default.Actual);
