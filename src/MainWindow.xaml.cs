@@ -557,7 +557,11 @@ namespace SPICE3PowerCalibrator
             }
 
             double tmpPower = 100;
-            double.TryParse(tbPower.Text, out tmpPower);
+            // On a failed parse TryParse leaves 0, which would divide by zero; keep the power.
+            if (!double.TryParse(tbPower.Text, out tmpPower))
+            {
+                tmpPower = _MaxPower;
+            }
 
             //if the range is changed adjust the acutal power, otherwise recalculate
             if (tmpPower != _MaxPower)
@@ -881,8 +885,7 @@ namespace SPICE3PowerCalibrator
         //Recalculate the position of the labels
         private void vbGraph_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            // Resizing never draws more than 11 X labels.
-            DrawLabelsX(Math.Min(_SizeInput, 11), sender);
+            DrawLabelsX(_SizeInput, sender);
         }
 
         /// <summary>
@@ -1008,8 +1011,18 @@ namespace SPICE3PowerCalibrator
         private void AddPointAfter_Executed(Object sender, RoutedEventArgs e) { AddPoint(gdMesurements.SelectedIndex + 1); }
         private void AddPoint(int index)
         {
-            // Clamped so that an index of -1 (no selection) inserts at the top.
+            // Clamped so that an index of -1 (no selection) inserts at the top. A point at 0 before
+            // a first target of 0, or a copy of the last point, would repeat a target, so with two
+            // rows or more such a point goes between the two rows at that end.
             index = Math.Max(0, Math.Min(Measurements.Count, index));
+            if (Measurements.Count > 1 && index == 0 && Measurements[0].Target == 0)
+            {
+                index = 1;
+            }
+            else if (Measurements.Count > 1 && index == Measurements.Count)
+            {
+                index--;
+            }
             if (index == 0)
             {
                 Measurements.Insert(index, new Measurement(0, 0));
