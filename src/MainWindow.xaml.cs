@@ -477,7 +477,7 @@ namespace SPICE3PowerCalibrator
                 textBlock.Text = Math.Round(100 / ((double)size - 1) * i, 0).ToString();
                 textBlock.Foreground = brush;
                 // The last label is shifted 8 units left so it stays inside the canvas.
-                var left = i * width / ((double)size - 1) - (i != size - 1 ? 0 : 8);
+                var left = i * width / (size - 1) - (i != size - 1 ? 0 : 8);
                 Canvas.SetLeft(textBlock, left);
                 canvas.Children.Add(textBlock);
             }
@@ -512,14 +512,14 @@ namespace SPICE3PowerCalibrator
             int lines = GetLinesY(size);
             // Top label value of the extended grid. Example: 100 W, 14 lines and 11 points give
             // 130, so labels run 10, 20, ..., 130.
-            var max = (absolute ? _MaxPower : 100) * (lines - 1) / ((double)size - 1);
+            var max = (absolute ? _MaxPower : 100) * (lines - 1) / (size - 1);
             //Draw the labels
             for (int i = 1; i < lines; i++)
             {
                 TextBlock textBlock = new TextBlock();
-                textBlock.Text = Math.Round(max / ((double)lines - 1) * i, 0).ToString();
+                textBlock.Text = Math.Round(max / (lines - 1) * i, 0).ToString();
                 textBlock.Foreground = brush;
-                Canvas.SetBottom(textBlock, (i) * height / ((double)lines - 1));
+                Canvas.SetBottom(textBlock, i * height / (lines - 1));
                 Canvas.SetRight(textBlock, 0);
                 canvas.Children.Add(textBlock);
             }
@@ -646,10 +646,8 @@ namespace SPICE3PowerCalibrator
             Settings.Default.Power = _MaxPower;
 
             // store the calibration points as '|' separated lists
-            var a = String.Join("|", actual.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
-            Settings.Default.Actual = a;
-            var t = String.Join("|", target.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
-            Settings.Default.Target = t;
+            Settings.Default.Actual = String.Join("|", actual.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
+            Settings.Default.Target = String.Join("|", target.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
             Settings.Default.SmoothingFactor = SmoothingFactor;
 
             // save the settings
@@ -799,7 +797,7 @@ namespace SPICE3PowerCalibrator
             // bottom up, so each half starts from the end of the curve that lies nearest to it.
             for (int i = _SizeOutput / 2; i >= 0; i--)
             {
-                check = (double)i * _MaxValue / (_SizeOutput - 1);
+                check = i * _MaxValue / (_SizeOutput - 1);
                 min = double.MaxValue;
                 // Reset per output step so the smoothing window is measured from this step's own
                 // first match.
@@ -834,7 +832,7 @@ namespace SPICE3PowerCalibrator
             // set output values above 50% power from the middle up to the top
             for (int i = _SizeOutput / 2 + 1; i < _SizeOutput; i++)
             {
-                check = (double)i * _MaxValue / (_SizeOutput - 1);
+                check = i * _MaxValue / (_SizeOutput - 1);
                 min = double.MaxValue;
                 last = 0;
 
